@@ -4,6 +4,7 @@ using SelvoTro.Services;
 using Rhino;
 using Rhino.PlugIns;
 using Rhino.UI;
+using SelvoTro.UI;
 
 namespace SelvoTro
 {
@@ -27,6 +28,7 @@ namespace SelvoTro
         {
             PluginLog.Info("plugin loaded — run NorviBex to open the panel");
             CloseLegacyToolbar();
+            Panels.RegisterPanel(this, typeof(NorviBexPanel), "NorviBex", null);
             return LoadReturnCode.Success;
         }
 

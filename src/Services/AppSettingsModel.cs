@@ -5,5 +5,5 @@ namespace SelvoTro.Services;
 /// </summary>
 public class AppSettingsModel
 {
-    public ServerSettingsModel ServerSettings { get; set; } = new();
+    public ServerSettings ServerSettings { get; set; } = new();
 }

@@ -902,7 +902,7 @@ public static class RpcHandlers
     private static object ToDto(ProjectAccessibleDto p) => new
     {
         uuid = p.Uuid,
-        name = p.Name,
+        name = p.Title,
         thumbnailUrl = p.ThumbnailUrl,
         createdAt = p.CreatedAt.ToString("o"),
         updatedAt = p.UpdatedAt.ToString("o"),
@@ -936,7 +936,7 @@ public static class RpcHandlers
     private static object ToDto(ProjectResponseDto p, string access) => new
     {
         uuid = p.Uuid,
-        name = p.Name,
+        name = p.Title,
         thumbnailUrl = p.ThumbnailUrl,
         createdAt = p.CreatedAt.ToString("o"),
         updatedAt = p.UpdatedAt.ToString("o"),
