@@ -102,11 +102,11 @@ namespace SelvoTro.UI
             }
 
             /// <summary>
-            /// Binding by method name works because Handle takes (object, object), which accepts
-            /// any handler signature by contravariance.
+            /// Binding through the MethodInfo lets Handle's (object, object) accept any handler
+            /// signature by contravariance; binding by name would demand an exact match.
             /// </summary>
             public Delegate CreateDelegate(Type handlerType) =>
-                Delegate.CreateDelegate(handlerType, this, nameof(Handle));
+                Delegate.CreateDelegate(handlerType, this, typeof(Relay).GetMethod(nameof(Handle))!);
 
             // Generic (object,object) handler so the same type binds to any event signature.
             public void Handle(object sender, object e)

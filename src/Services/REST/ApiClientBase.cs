@@ -65,12 +65,12 @@ public abstract class ApiClientBase
         => SendJsonAsync<T>(HttpMethod.Post, path, body, token, false, op);
 
     /// <summary>
-    /// includeNulls picks JsonOptionsWithNulls for the body only. Responses are always read with
-    /// JsonOptions.
+    /// clearNulls picks JsonOptionsWithNulls for the body only, so null properties are sent as
+    /// explicit nulls that clear the field. Responses are always read with JsonOptions.
     /// </summary>
     protected Task<T> PatchAsync<T>(string path, object body, string? token = null,
-        bool includeNulls = false, [CallerMemberName] string op = "")
-        => SendJsonAsync<T>(HttpMethod.Patch, path, body, token, includeNulls, op);
+        bool clearNulls = false, [CallerMemberName] string op = "")
+        => SendJsonAsync<T>(HttpMethod.Patch, path, body, token, clearNulls, op);
 
     protected Task<T> DeleteAsync<T>(string path, string? token = null,
         [CallerMemberName] string op = "")

@@ -144,3 +144,69 @@ public class ConversionsApiClient : ApiClientBase
         }
     }
 }
+
+public class ConversionStartRequestDto
+{
+    [JsonPropertyName("filename")]
+    public string Filename { get; set; } = string.Empty;
+
+    [JsonPropertyName("sourceApplication")]
+    public string SourceApplication { get; set; } = string.Empty;
+
+    /// <summary>Existing model to add a version to; null creates a new model.</summary>
+    [JsonPropertyName("model3dId")]
+    public string? Model3dId { get; set; }
+
+    [JsonPropertyName("size")]
+    public long Size { get; set; }
+}
+
+public class ConversionJobDto
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = string.Empty;
+
+    /// <summary>"pending", "processing", "completed" or "failed".</summary>
+    [JsonPropertyName("status")]
+    public string Status { get; set; } = string.Empty;
+
+    [JsonPropertyName("filename")]
+    public string? Filename { get; set; }
+
+    [JsonPropertyName("model3dProjectId")]
+    public string? Model3dProjectId { get; set; }
+
+    [JsonPropertyName("model3dId")]
+    public string? Model3dId { get; set; }
+
+    [JsonPropertyName("isNewModel3d")]
+    public bool? IsNewModel3d { get; set; }
+
+    [JsonPropertyName("versionId")]
+    public string? VersionId { get; set; }
+
+    [JsonPropertyName("phase")]
+    public string? Phase { get; set; }
+
+    /// <summary>0 to 1.</summary>
+    [JsonPropertyName("progress")]
+    public double? Progress { get; set; }
+
+    [JsonPropertyName("phaseMessage")]
+    public string? PhaseMessage { get; set; }
+
+    [JsonPropertyName("error")]
+    public string? Error { get; set; }
+
+    [JsonPropertyName("createdAt")]
+    public DateTime? CreatedAt { get; set; }
+
+    [JsonIgnore]
+    public bool IsTerminal => Status is "completed" or "failed";
+}
+
+public class ConversionListResponseDto
+{
+    [JsonPropertyName("conversions")]
+    public List<ConversionJobDto> Conversions { get; set; } = new();
+}

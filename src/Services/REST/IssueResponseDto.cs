@@ -74,3 +74,41 @@ public class IssueResponseDto
     [JsonPropertyName("replies")]
     public List<ReplyResponseDto> Replies { get; set; } = new();
 }
+
+public class Point3D
+{
+    [JsonPropertyName("x")]
+    public double X { get; set; }
+
+    [JsonPropertyName("y")]
+    public double Y { get; set; }
+
+    [JsonPropertyName("z")]
+    public double Z { get; set; }
+}
+
+public class Vector3D : Point3D
+{
+}
+
+public class IssueListResponseDto
+{
+    [JsonPropertyName("issues")]
+    public List<IssueResponseDto> Issues { get; set; } = new();
+}
+
+/// <summary>Only the fields that are set are sent.</summary>
+public class IssueUpdateRequestDto
+{
+    [JsonPropertyName("solved")]
+    public bool? Solved { get; set; }
+
+    [JsonPropertyName("description")]
+    public string? Description { get; set; }
+}
+
+public class IssueDeleteResponseDto
+{
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = string.Empty;
+}

@@ -58,9 +58,9 @@ public class IssuesApiClient : ApiClientBase
     public Task<IssueResponseDto> UpdateIssueAsync(string accessToken, string projectUuid, string issueUuid, IssueUpdateRequestDto request)
     {
         var path = $"/project/{projectUuid}/issue/{issueUuid}";
-        // includeNulls is false, so a property set to null is dropped rather than cleared on the
+        // clearNulls is false, so a property set to null is dropped rather than cleared on the
         // server. A field can't be emptied through this call.
-        return PatchAsync<IssueResponseDto>(path, request, accessToken, includeNulls: false);
+        return PatchAsync<IssueResponseDto>(path, request, accessToken, clearNulls: false);
     }
 
     /// <summary>

@@ -93,3 +93,60 @@ public class Model3dSourceDto
     [JsonPropertyName("sourceBytes")]
     public long? SourceBytes { get; set; }
 }
+
+public class Model3dDto
+{
+    [JsonPropertyName("uuid")]
+    public string Uuid { get; set; } = string.Empty;
+
+    [JsonPropertyName("title")]
+    public string Title { get; set; } = string.Empty;
+
+    [JsonPropertyName("currentVersionId")]
+    public string? CurrentVersionId { get; set; }
+
+    [JsonPropertyName("sourceApplication")]
+    public string? SourceApplication { get; set; }
+
+    [JsonPropertyName("offset")]
+    public Model3dOffsetDto? Offset { get; set; }
+
+    [JsonPropertyName("createdAt")]
+    public DateTime? CreatedAt { get; set; }
+}
+
+public class Model3dListResponseDto
+{
+    [JsonPropertyName("model3ds")]
+    public List<Model3dDto> Model3ds { get; set; } = new();
+}
+
+/// <summary>Null fields are left out of the PATCH body and so left unchanged.</summary>
+public class Model3dUpdateRequestDto
+{
+    [JsonPropertyName("title")]
+    public string? Title { get; set; }
+
+    [JsonPropertyName("offset")]
+    public Model3dOffsetDto? Offset { get; set; }
+}
+
+/// <summary>Translation of the model in world units (x, y, z).</summary>
+public class Model3dOffsetDto : Vector3D
+{
+}
+
+public class Model3dVersionDto
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = string.Empty;
+
+    [JsonPropertyName("message")]
+    public string? Message { get; set; }
+
+    [JsonPropertyName("sourceApplication")]
+    public string? SourceApplication { get; set; }
+
+    [JsonPropertyName("createdAt")]
+    public DateTime? CreatedAt { get; set; }
+}

@@ -39,6 +39,12 @@ public class ProjectResponseDto
     /// </summary>
     [JsonPropertyName("last_activity_at")]
     public DateTime? LastActivityAt { get; set; }
+
+    [JsonPropertyName("thumbnail_url")]
+    public string? ThumbnailUrl { get; set; }
+
+    [JsonPropertyName("created_by")]
+    public CreatedByDto? CreatedBy { get; set; }
 }
 
 /// <summary>
@@ -77,4 +83,16 @@ public class ProjectAccessibleDto : ProjectResponseDto
 
     /// <summary>True when the caller owns the project.</summary>
     public bool IsOwner => string.Equals(Access, "owner", StringComparison.OrdinalIgnoreCase);
+}
+
+public class ProjectListResponseDto
+{
+    [JsonPropertyName("projects")]
+    public List<ProjectResponseDto> Projects { get; set; } = new();
+}
+
+public class ProjectAccessibleListResponseDto
+{
+    [JsonPropertyName("projects")]
+    public List<ProjectAccessibleDto> Projects { get; set; } = new();
 }

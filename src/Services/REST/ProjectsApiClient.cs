@@ -88,3 +88,28 @@ public class ProjectDetailDto : ProjectResponseDto
     [JsonPropertyName("textureBaseUrl")]
     public string? TextureBaseUrl { get; set; }
 }
+
+/// <summary>Name is sent as "title", the project's name field.</summary>
+public class ProjectCreateRequestDto
+{
+    [JsonPropertyName("title")]
+    public string Name { get; set; } = string.Empty;
+}
+
+public class ProjectUpdateRequestDto
+{
+    [JsonPropertyName("title")]
+    public string? Name { get; set; }
+}
+
+public class MessageResponseDto
+{
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = string.Empty;
+}
+
+public class ProjectDeleteResponseDto : MessageResponseDto
+{
+    [JsonPropertyName("uuid")]
+    public Guid Uuid { get; set; }
+}

@@ -96,3 +96,40 @@ public class ReplyResponseDto
     [JsonPropertyName("attachments")]
     public List<AttachmentResponseDto> Attachments { get; set; } = new();
 }
+
+public class ReplyListResponseDto
+{
+    [JsonPropertyName("replies")]
+    public List<ReplyResponseDto> Replies { get; set; } = new();
+}
+
+public class ReplyCreateRequestDto
+{
+    [JsonPropertyName("content")]
+    public string? Content { get; set; }
+
+    /// <summary>Uploaded image keys; null sends none.</summary>
+    [JsonPropertyName("attachments")]
+    public List<AttachmentInputDto>? Attachments { get; set; }
+}
+
+public class ReplyDeleteResponseDto
+{
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = string.Empty;
+}
+
+public class AttachmentResponseDto
+{
+    [JsonPropertyName("imageKey")]
+    public string ImageKey { get; set; } = string.Empty;
+
+    [JsonPropertyName("imageUrl")]
+    public string? ImageUrl { get; set; }
+
+    [JsonPropertyName("width")]
+    public int? Width { get; set; }
+
+    [JsonPropertyName("height")]
+    public int? Height { get; set; }
+}

@@ -38,3 +38,52 @@ public class ShareCreateRequestDto
     [JsonPropertyName("permission")]
     public string Permission { get; set; } = "viewer";
 }
+
+public class ShareDto
+{
+    [JsonPropertyName("id")]
+    public long Id { get; set; }
+
+    [JsonPropertyName("target")]
+    public ShareTargetDto Target { get; set; } = new();
+
+    [JsonPropertyName("permission")]
+    public string Permission { get; set; } = string.Empty;
+
+    /// <summary>E.g. "active", or "pending" for an email not yet registered.</summary>
+    [JsonPropertyName("status")]
+    public string Status { get; set; } = string.Empty;
+
+    [JsonPropertyName("createdAt")]
+    public DateTime? CreatedAt { get; set; }
+}
+
+/// <summary>
+/// Type "user" fills User (or only Email for a pending invite); type "team" fills the Team* fields.
+/// </summary>
+public class ShareTargetDto
+{
+    [JsonPropertyName("type")]
+    public string Type { get; set; } = "user";
+
+    [JsonPropertyName("user")]
+    public ShareTargetUserDto? User { get; set; }
+
+    [JsonPropertyName("teamUuid")]
+    public string? TeamUuid { get; set; }
+
+    [JsonPropertyName("teamTitle")]
+    public string? TeamTitle { get; set; }
+
+    [JsonPropertyName("teamCoverImageUrl")]
+    public string? TeamCoverImageUrl { get; set; }
+
+    [JsonPropertyName("email")]
+    public string? Email { get; set; }
+}
+
+public class ShareListResponseDto
+{
+    [JsonPropertyName("shares")]
+    public List<ShareDto> Shares { get; set; } = new();
+}

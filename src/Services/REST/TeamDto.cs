@@ -62,3 +62,18 @@ public class TeamDto
     [JsonPropertyName("created_at")]
     public DateTime? CreatedAt { get; set; }
 }
+
+public class TeamBriefDto
+{
+    [JsonPropertyName("uuid")]
+    public string Uuid { get; set; } = string.Empty;
+
+    [JsonPropertyName("title")]
+    public string Title { get; set; } = string.Empty;
+}
+
+public class TeamListResponseDto
+{
+    [JsonPropertyName("teams")]
+    public List<TeamDto> Teams { get; set; } = new();
+}

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using SelvoTro.Services.REST;
 
 namespace SelvoTro.Services.REST;
@@ -53,4 +54,34 @@ public class UploadsApiClient : ApiClientBase
         await UploadAsync(presign, fs, fs.Length, progress, ct);
         return presign;
     }
+}
+
+public class PresignRequestDto
+{
+    /// <summary>What the upload is for, e.g. "reply_image" or "model3d".</summary>
+    [JsonPropertyName("kind")]
+    public string Kind { get; set; } = string.Empty;
+
+    /// <summary>Uuid of the thing the upload belongs to, for kinds that need one.</summary>
+    [JsonPropertyName("target")]
+    public string? Target { get; set; }
+
+    [JsonPropertyName("contentType")]
+    public string ContentType { get; set; } = string.Empty;
+
+    [JsonPropertyName("size")]
+    public long Size { get; set; }
+}
+
+public class PresignResponseDto
+{
+    [JsonPropertyName("key")]
+    public string Key { get; set; } = string.Empty;
+
+    [JsonPropertyName("uploadUrl")]
+    public string UploadUrl { get; set; } = string.Empty;
+
+    /// <summary>The PUT must send exactly this Content-Type.</summary>
+    [JsonPropertyName("contentType")]
+    public string ContentType { get; set; } = string.Empty;
 }
