@@ -7,10 +7,7 @@ public class RhinoView
 {
     public RhinoViewport ActiveViewport { get; } = new();
 
-    /// <summary>Number of times this view was redrawn.</summary>
-    public int RedrawCount { get; private set; }
-
-    public void Redraw() => RedrawCount++;
+    public void Redraw() { }
 }
 
 /// <summary>

@@ -1,5 +1,4 @@
 // Stand-in for RhinoCommon's Rhino.RhinoDoc and its object, layer and view tables (Rhino can't be had here).
-using System.Collections;
 using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -31,14 +30,12 @@ public class RhinoDoc
     public ViewTable Views { get; } = new();
 }
 
-public class ObjectTable : IEnumerable<RhinoObject>
+public class ObjectTable
 {
     private readonly RhinoDoc _doc;
     private readonly List<RhinoObject> _objects = new();
 
     internal ObjectTable(RhinoDoc doc) => _doc = doc;
-
-    public int Count => _objects.Count;
 
     /// <summary>Adds a copy of the dot with a copy of the attributes; returns the new object's id.</summary>
     public Guid AddTextDot(TextDot dot, ObjectAttributes attributes)
@@ -59,16 +56,11 @@ public class ObjectTable : IEnumerable<RhinoObject>
 
     public RhinoObject[] FindByLayer(Layer layer) =>
         _objects.Where(o => o.Attributes.LayerIndex == layer.Index).ToArray();
-
-    public IEnumerator<RhinoObject> GetEnumerator() => _objects.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
 public class LayerTable
 {
     private readonly List<Layer> _layers = new() { new Layer { Name = "Default", Index = 0 } };
-
-    public int Count => _layers.Count;
 
     public Layer this[int index] => _layers[index];
 
@@ -93,8 +85,5 @@ public class ViewTable
 {
     public RhinoView? ActiveView { get; } = new();
 
-    /// <summary>Number of times the views were redrawn.</summary>
-    public int RedrawCount { get; private set; }
-
-    public void Redraw() => RedrawCount++;
+    public void Redraw() { }
 }

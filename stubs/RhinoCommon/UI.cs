@@ -15,9 +15,6 @@ public static class Panels
         lock (Registered) Registered[panelType.GUID] = panelType;
     }
 
-    public static void RegisterPanel(PlugIn plugin, Type panelType, string caption) =>
-        RegisterPanel(plugin, panelType, caption, null);
-
     /// <summary>
     /// Opens a registered panel: the first time it is created on the UI thread with its
     /// parameterless constructor and kept. False when no panel has that id.
@@ -33,14 +30,6 @@ public static class Panels
                 Created[panelId] = Activator.CreateInstance(type)!;
         });
         return true;
-    }
-
-    /// <summary>The panel created by OpenPanel, or null if it was not opened.</summary>
-    public static object? GetPanel(Guid panelId)
-    {
-        object? panel = null;
-        Host.RunOnUi(() => panel = Created.GetValueOrDefault(panelId));
-        return panel;
     }
 }
 
