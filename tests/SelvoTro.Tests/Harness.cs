@@ -6,6 +6,7 @@ using Rhino;
 using Rhino.StandIn;
 using SelvoTro.Services;
 using SelvoTro.Services.REST;
+using SelvoTro.Services.UiBundle;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -56,6 +57,8 @@ public sealed class Harness : IAsyncLifetime
         };
         Host.RunOnUi(() => RhinoApp.RunScript("NorviBex", false));
         Host.Drain();
+        // The panel's launch check downloads the served bundle; tests start once it has landed.
+        Assert.True(SpinWait.SpinUntil(() => UiBundleService.Instance.CurrentCacheDir() != null, TimeSpan.FromSeconds(20)));
     }
 
     public async Task DisposeAsync() => await Server.StopAsync();
