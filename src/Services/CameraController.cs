@@ -146,7 +146,7 @@ public class CameraController
             // Location is set before target so the target step sees the new eye point. The
             // direction is then set explicitly from the same unit vector.
             viewport.SetCameraLocation(location, true);
-            viewport.SetCameraTarget(target, true);
+            viewport.SetCameraTarget(target, false);
             // Same near-vertical guard as SetCameraAndLookAt. It is checked against the unitized
             // or replaced direction.
             var up = new Vector3d(0, 0, 1);

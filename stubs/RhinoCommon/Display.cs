@@ -38,11 +38,12 @@ public class RhinoViewport
     }
 
     /// <summary>
-    /// Moves the target; the eye stays where it is and the view turns toward the point, as the
-    /// plug-in's callers rely on. The flag is accepted for the call shape only.
+    /// Moves the target; with updateCameraLocation the eye moves by the same offset, keeping the
+    /// direction, otherwise the eye stays where it is and the view turns toward the point.
     /// </summary>
     public void SetCameraTarget(Point3d targetLocation, bool updateCameraLocation)
     {
+        if (updateCameraLocation) CameraLocation = targetLocation - CameraDirection;
         CameraTarget = targetLocation;
     }
 
