@@ -16,6 +16,9 @@ public static class Program
             Console.WriteLine($"script: {script}");
         };
         Host.Start();
+        // Rhino's platforms always have the user's application-data folder; .NET gives the
+        // plug-in an empty path (so files land in the working folder) when it is missing.
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
         if (args.Length > 0)
             RunCommand($"_-Open \"{args[0].Replace("\"", "\"\"")}\"");
         Host.LoadPlugIn(typeof(SelvoTro.SelvoTroPlugin).Assembly);
