@@ -227,7 +227,7 @@ public class CameraController
         {
             // Moves only the target, so the eye stays where it is and the view turns toward the
             // point.
-            view.ActiveViewport.SetCameraTarget(target, true);
+            view.ActiveViewport.SetCameraTarget(target, false);
             view.Redraw();
             doc.Views.Redraw();
             return true;

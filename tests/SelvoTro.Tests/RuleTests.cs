@@ -145,11 +145,11 @@ public class RuleTests(Harness h)
         Assert.Equal(new Vector3d(0, 0, 1), vp.CameraUp);
         Assert.False(camera.SetCameraFromIssue(new IssueResponseDto()));
 
-        // LookAt moves the eye along with the target, so the view keeps its direction.
+        // LookAt moves only the target, so the eye stays where it is and the view turns toward the point.
         Assert.True(camera.LookAt(new Point3d(0, 10, 0)));
         Assert.True(camera.GetCurrentCamera(out var eye, out var dir));
-        Assert.Equal(new Point3d(-10, 10, -1), eye);
-        Assert.Equal(0, Vector3d.VectorAngle(dir, new Vector3d(10, 0, 1)), 6);
+        Assert.Equal(new Point3d(0, 0, 0), eye);
+        Assert.Equal(0, Vector3d.VectorAngle(dir, new Vector3d(0, 1, 0)), 6);
 
         // A forward vector and no position: the eye stays at the created-user position.
         Assert.True(camera.SetCameraFromIssue(new IssueResponseDto
