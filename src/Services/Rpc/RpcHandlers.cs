@@ -58,7 +58,7 @@ public static class RpcHandlers
         rpc.On("system.ping", p => Task.FromResult<object?>(new
         {
             echo = JsonRpc.Str(p, "message"),
-            serverTime = HostVersion,
+            serverTime = DateTime.UtcNow.ToString("o"),
         }));
 
         // Only open real web URLs the user could legitimately want. Rejecting

@@ -169,6 +169,9 @@ public sealed class UiBundleService
             return new UpdateCheckOutcome { Status = "blocked", Latest = manifest.Latest, MinShellVersion = minShell };
         }
 
+        // This shell can run the latest bundle, so an upgrade blocked by an earlier check is stale.
+        UpdateBlockedBy = null;
+
         // ChildPath throws when "latest" would resolve outside the cache root, for example "../x".
         var final = ChildPath(CacheRoot, manifest.Latest);
         // An existing dir of that version counts as cached even if its files are incomplete;
