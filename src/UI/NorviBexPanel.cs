@@ -86,8 +86,8 @@ namespace SelvoTro.UI
 
             // Only the WPF and WinForms handlers are swapped; any other handler is kept as
             // created.
-            if ((handlerName.EndsWith(".WpfWebViewHandler", StringComparison.Ordinal) ||
-                 handlerName.EndsWith(".SwfWebViewHandler", StringComparison.Ordinal)))
+            if (handlerName.EndsWith(".WpfWebViewHandler", StringComparison.Ordinal) ||
+                handlerName.EndsWith(".SwfWebViewHandler", StringComparison.Ordinal))
             {
                 var platform = Eto.Platform.Instance;
                 // Looked up by reflection because the platform may not offer UseWebView2; when it

@@ -110,7 +110,7 @@ public static class RpcHandlers
                 // Network failures, timeouts and errors from the service each map to their own RPC
                 // error code.
                 var result = await UiBundleService.Instance.CheckForUpdateNowAsync();
-                return (object?)new
+                return new
                 {
                     status = result.Status,
                     latest = result.Latest,
@@ -698,7 +698,7 @@ public static class RpcHandlers
     /// <summary>
     /// Gives 0 for a missing or non-numeric property. It does not throw.
     /// </summary>
-    private static double Num(System.Text.Json.JsonElement obj, string name)
+    private static double Num(JsonElement obj, string name)
         => obj.TryGetProperty(name, out var el) && el.ValueKind == JsonValueKind.Number ? el.GetDouble() : 0;
 
     /// <summary>
