@@ -185,7 +185,7 @@ namespace SelvoTro.Services
         {
             ClearTokens();
             SessionExpired?.Invoke(this, EventArgs.Empty);
-            HostEvents.Emit("auth.sessionExpired", new { reason = "refresh_failed" });
+            HostEvents.Emit(HostEvents.AuthSessionExpired, new { reason = "refresh_failed" });
         }
 
         private static bool IsUnauthorized(HttpRequestException ex) =>

@@ -111,7 +111,7 @@ public class CameraController
     /// Aims along a direction rather than at a point. A direction shorter than 0.001 is replaced
     /// with +Y, so a zero forward vector still gives a usable view.
     /// </summary>
-    public bool SetCamera(Point3d location, Vector3d direction, double targetDistance = 100.0)
+    public bool SetCamera(Point3d location, Vector3d direction, double targetDistance = DEFAULT_TARGET_DISTANCE)
     {
         var doc = RhinoDoc.ActiveDoc;
         if (doc == null)
