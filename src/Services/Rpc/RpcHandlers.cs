@@ -485,7 +485,7 @@ public static class RpcHandlers
                 throw new RpcException("no_document", "no active Rhino document");
             // p is known to be an object here, so TryGetProperty is safe. Only a JSON true turns
             // on replaceAll or zoom.
-            var replaceAll = p.TryGetProperty("replaceAll", out var ratEl) && ratEl.ValueKind == JsonValueKind.True;
+            var replaceAll = p.TryGetProperty("replaceAll", out var raEl) && raEl.ValueKind == JsonValueKind.True;
             var zoom = p.TryGetProperty("zoom", out var zEl) && zEl.ValueKind == JsonValueKind.True;
             var markers = new List<IssueMarkers.IssueMarker>();
             foreach (var it in iEl.EnumerateArray())
